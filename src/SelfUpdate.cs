@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 public static class SelfUpdate {
-    public const string Feed = "https://downloads.normelio.example/";
+    public static readonly string Feed = Environment.GetEnvironmentVariable("NORMELIO_FEED") ?? "https://downloads.normelio.example/";
     public static LauncherRelease Parse(string json) {
         var item = Updates.Json.Deserialize<LauncherRelease>(json);
         Version version;

@@ -18,7 +18,7 @@ public sealed class ReleaseFile { public string path { get; set; } public long s
 public sealed class Release { public int schema { get; set; } public string version { get; set; } public ReleaseFile[] files { get; set; } }
 public static class Updates
 {
- public const string Feed = "https://downloads.normelio.example/alpha/";
+ public static readonly string Feed = SelfUpdate.Feed + "alpha/";
  public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 262144 };
  public static string Hash(string path){using(var s=File.OpenRead(path))using(var h=SHA256.Create())return BitConverter.ToString(h.ComputeHash(s)).Replace("-","").ToLowerInvariant();}
  public static string SafePath(string root,string relative)
