@@ -3,7 +3,6 @@
    set, so that Program's own IOException still fires. */
 #include <iconv.h>
 #include <stdio.h>
-#include <string.h>
 
 void *LoadLibraryW(const unsigned short *path)
 {
