@@ -41,8 +41,11 @@ public static class SelfUpdate {
                     }
                 }
             }
+            // Missing build or revision parts count as 0, as they do in an assembly version.
+            var parsed = new Version(release.version);
+            var version = new Version(parsed.Major, parsed.Minor, Math.Max(parsed.Build, 0), Math.Max(parsed.Revision, 0));
             // Equal or older versions are ignored, so reinstalling the same build never loops.
-            if (new Version(release.version) <= Assembly.GetExecutingAssembly().GetName().Version) return false;
+            if (version <= Assembly.GetExecutingAssembly().GetName().Version) return false;
             report("Actualizando launcher a " + release.version + "…", 0);
             var folder = Path.Combine(Path.GetTempPath(), "NormeLio-launcher-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -56,7 +59,7 @@ public static class SelfUpdate {
                 }
                 // Size, SHA-256 and assembly version must all match the manifest before the file
                 // is ever run.
-                if (!Matches(path, release) || AssemblyName.GetAssemblyName(path).Version != new Version(release.version)) throw new InvalidDataException("El launcher descargado no coincide con la versión y SHA-256 publicados.");
+                if (!Matches(path, release) || AssemblyName.GetAssemblyName(path).Version != version) throw new InvalidDataException("El launcher descargado no coincide con la versión y SHA-256 publicados.");
                 token.ThrowIfCancellationRequested();
                 var info = new ProcessStartInfo(path, "--apply-launcher-update " + Process.GetCurrentProcess().Id + " " + Quote(Application.ExecutablePath) + " " + release.sha256);
                 info.UseShellExecute = false;

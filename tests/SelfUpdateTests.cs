@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -30,6 +32,30 @@ public sealed class SelfUpdateTests : IDisposable
     public async Task NothingPublishedIsNoUpdate()
     {
         Assert.False(await Check());
+    }
+
+    [Fact]
+    public async Task NewerBuildPublishedWithThreePartsIsStarted()
+    {
+        // A build of the next version with a Main that only returns, as the helper that Check starts.
+        var current = typeof(SelfUpdate).Assembly.GetName().Version;
+        var name = new AssemblyName("normelio-launcher") { Version = new Version(current.Major, current.Minor, current.Build + 1) };
+        Directory.CreateDirectory(feed.Folder);
+        var builder = AppDomain.CurrentDomain.DefineDynamicAssembly(name, AssemblyBuilderAccess.Save, feed.Folder);
+        var type = builder.DefineDynamicModule("normelio-launcher", "normelio-launcher.exe").DefineType("Program");
+        var main = type.DefineMethod("Main", MethodAttributes.Public | MethodAttributes.Static, typeof(void), new[] { typeof(string[]) });
+        main.GetILGenerator().Emit(OpCodes.Ret);
+        type.CreateType();
+        builder.SetEntryPoint(main);
+        builder.Save("normelio-launcher.exe");
+        var build = Path.Combine(feed.Folder, "normelio-launcher.exe");
+        var hash = Updates.Hash(build);
+        feed.Write("launcher/releases/" + hash + "/normelio-launcher.exe", File.ReadAllBytes(build));
+        feed.Write("launcher/latest.json", System.Text.Encoding.UTF8.GetBytes(Updates.Json.Serialize(new LauncherRelease
+        {
+            schema = 1, version = name.Version.ToString(), path = "launcher/releases/" + hash + "/normelio-launcher.exe", size = new FileInfo(build).Length, sha256 = hash
+        })));
+        Assert.True(await Check());
     }
 
     [Fact]
