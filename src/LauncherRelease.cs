@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-
 /// <summary>
 /// Describes a launcher release: one file with its size and SHA-256.
 /// </summary>
