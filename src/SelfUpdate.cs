@@ -107,7 +107,7 @@ public static class SelfUpdate {
             // IOException.
             for (var attempt = 0; ; attempt++) {
                 try { File.Replace(replacement, current, backup); break; }
-                catch (IOException) { if (attempt >= 19) throw; System.Threading.Thread.Sleep(500); }
+                catch (IOException) { if (attempt >= 19) throw; Thread.Sleep(500); }
             }
             replaced = true;
             Process.Start(new ProcessStartInfo(current) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(current) });

@@ -76,7 +76,7 @@ public static class Updates
   // The manifest has 30 seconds and is read in chunks; more than 262144 bytes is refused before
   // all of it is buffered. A leading BOM is removed so the JSON parses.
   string latest; using(var t=CancellationTokenSource.CreateLinkedTokenSource(cancellation)){t.CancelAfter(TimeSpan.FromSeconds(30));using(var latestResponse=await http.GetAsync(Feed+"latest.json",HttpCompletionOption.ResponseHeadersRead,t.Token))using(var latestStream=await latestResponse.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())using(var buffer=new MemoryStream()){var bytes=new byte[8192];int n;while((n=await latestStream.ReadAsync(bytes,0,bytes.Length,t.Token))!=0){if(buffer.Length+n>262144)throw new InvalidDataException("Manifiesto demasiado grande.");buffer.Write(bytes,0,n);}latest=Encoding.UTF8.GetString(buffer.ToArray()).TrimStart('\uFEFF');}}
-  var release=Updates.Parse(latest);
+  var release=Parse(latest);
   var previous=Current(root);
   report("Comprobando versión "+release.version+"…",0);
   // When the current version already matches, no folder is made and it is returned unchanged.
